@@ -215,6 +215,11 @@ namespace CaltetiaCtrls
       // this runs earlier.
       CaltetiaEnv.MyHwnd = new WindowInteropHelper(wnd).Handle;
     }
+    /// <summary>
+    /// ウィンドウを持たない送信専用（SendTextData などは CaltetiaEnv のハンドルのみ使う）
+    /// </summary>
+    public CaltetiaCtrl() {
+    }
 #endregion
 
     public static void SetCommDefault(params object[] def) {

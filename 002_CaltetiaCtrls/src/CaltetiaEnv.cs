@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 namespace CaltetiaCtrls {
     public static class CaltetiaEnv {
         public const string LISTENER_NAME = "CaltetiaTraceListener";
+        public const string CALTETIA_GROUP = "ExampleLab";
         static int _unixStartTime = 0;
         public static string AppName;
         public static string MutexName(string app) => (AppName = app) + "-paperChart-extension";

@@ -70,6 +70,7 @@ namespace CaltetiaCtrls
                     switch (items[1])
                     {
                         case "touch":
+                        {
                             // Assumes at least five '/'-separated fields, with the time after the
                             // first ')' in the fifth.
                             var dt = UnixTime.FromUnixTime(items[4].Split(')')[1]);
@@ -82,6 +83,7 @@ namespace CaltetiaCtrls
                             else
                                 Remarks["更新時刻"] = s;
                             continue;
+                        }
                         case "monitor":
                             var dt1 = UnixTime.FromUnixTime(items[2]);
                             var dt2 = UnixTime.FromUnixTime(items[3]);

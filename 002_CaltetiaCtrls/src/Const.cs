@@ -27,11 +27,11 @@ namespace CaltetiaCtrls
 
         public const string NumChars = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ";
 
-        public static char Num36Char(int n, char ext = '-')
+        public static char Num36Char(int n, char wildValue = '-')
         {
-            // Digits run 0 to 35; anything outside that range gives ext instead, for example 10
-            // gives 'A' and 36 gives '-'.
-            return (0 <= n && n < NumChars.Length) ? NumChars[n] : ext;
+            // Digits run 0 to 35; anything outside that range gives wildValue instead, for example
+            // 10 gives 'A' and 36 gives '-'.
+            return (0 <= n && n < NumChars.Length) ? NumChars[n] : wildValue;
         }
 
         /// <summary>
