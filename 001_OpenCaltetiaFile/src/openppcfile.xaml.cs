@@ -58,6 +58,7 @@ namespace OpenCaltetiaFile
                 "本日", "指定日", "期間指定",
                 "今週", "先週", "今月", "先月", "全データ"
             };
+            StartDatePicker.SelectedDate = EndDatePicker.SelectedDate = DateTime.Today;
             DateTypeComboBox.SelectedIndex = 2;
 
             CaseNumComboBox.ItemsSource = new int[]{ 20, 50, 100, 500, 1000, 2000, 10000 };
@@ -91,9 +92,10 @@ namespace OpenCaltetiaFile
              || CaltetiaEnv.Items.TryGetValue("nv_path", out s)
              || CaltetiaEnv.Conf.TryGetValue("NvPath", out s) )
             {
-                // Only the first double-quoted part of the value is used; an unquoted path yields
-                // an empty string, so File.Exists fails later and opening charts shows the error.
-                NvExePath = ExtractFirstQuote(s);
+                // Only the first double-quoted part of a settings value is used; an unquoted path
+                // yields an empty string, so File.Exists fails later and opening charts shows the
+                // error. NvPath, found beside the program, is stored without quotes and used as is.
+                NvExePath = CaltetiaEnv.Conf.TryGetValue("NvPath", out string nv) && s == nv ? nv : ExtractFirstQuote(s);
                 CaltetiaEnv.Log($"NV.exe: {NvExePath}");
             }
             else
@@ -294,6 +296,12 @@ namespace OpenCaltetiaFile
         // 編集メニュー - コピー
         private void EditCopyMenu_Click(object sender, RoutedEventArgs e)
         {
+            // 選択した症例の行を列ごとにﾀﾌﾞ区切りでｺﾋﾟｰする
+            OpCaseList sel = OpCaseListView.SelectedItem as OpCaseList;
+            if (sel is not null)
+            {
+                Clipboard.SetText(string.Join("\t", sel.Items) + Environment.NewLine);
+            }
         }
 
         #endregion

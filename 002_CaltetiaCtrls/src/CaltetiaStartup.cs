@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Interop;
 using System.Xml.Serialization;
 
 namespace CaltetiaCtrls
@@ -13,6 +14,7 @@ namespace CaltetiaCtrls
         static string _appDataFolder;
         static string _settingFilePath;
         static Mutex _mutex;
+        static nint _hwnd;
         const int OUT_OF_SCREEN = -32000;
         static readonly XmlSerializer _serializer = new XmlSerializer(typeof(AppSettings));
 
@@ -72,6 +74,23 @@ namespace CaltetiaCtrls
             {
                 SaveWindowSettings(window);
             };
+            window.SourceInitialized += (obj, args) =>
+            {
+                // ハンドルが出来たら共有メモリのモジュール一覧に登録し、MmfApp の Show/Hide に応える
+                _hwnd = new WindowInteropHelper(window).Handle;
+                HwndSource.FromHwnd(_hwnd).AddHook((IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
+                {
+                    if (msg == MmfApp.WM_PC_FORM)
+                    {
+                        // wParam 1 で表示、0 で非表示
+                        if (wParam == (IntPtr)1) window.Show(); else window.Hide();
+                        handled = true;
+                    }
+                    return IntPtr.Zero;
+                });
+                MemMap.ReadAppList();
+                MemMap.AddMmfApp(new MmfApp(_hwnd, CaltetiaEnv.AppName));
+            };
             window.Show();
 
             return true;
@@ -79,6 +98,9 @@ namespace CaltetiaCtrls
 
         public static void AppExit()
         {
+            // 他のプロセスの登録を消さないよう、読み直してから自分を外す
+            MemMap.ReadAppList();
+            MemMap.RemoveMmfApp(_hwnd);
             if (_mutex != null)
             {
                 _mutex.ReleaseMutex();

@@ -8,8 +8,9 @@ namespace CaltetiaCtrls
     {
         public object Convert(object value, Type type, object parameter, CultureInfo culture)
         {
-            // Always eight uppercase digits, zero-padded: 255 gives "000000FF".
-            return string.Format("{0:X8}", System.Convert.ToUInt32(value));
+            // Always eight uppercase digits, zero-padded: 255 gives "000000FF". A window handle
+            // (nint is not IConvertible) is taken by its low 32 bits.
+            return string.Format("{0:X8}", System.Convert.ToUInt32(value is nint h ? (uint)h : value));
         }
 
         public object ConvertBack(object value, Type type, object parameter, CultureInfo culture)

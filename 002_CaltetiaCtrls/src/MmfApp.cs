@@ -6,8 +6,9 @@ namespace CaltetiaCtrls
     {
         /// <summary>
         /// The receiving window must handle this message: Show sends wParam 1 and Hide sends 0.
+        /// CaltetiaStartup.InitWindow hooks it for every module window.
         /// </summary>
-        private const int WM_PC_FORM = 0x87DB;
+        public const int WM_PC_FORM = 0x87DB;
 
         public nint AppHwnd { get; set; }
         public string AppName { get; set; }
