@@ -213,10 +213,10 @@ namespace usp
 
             SetPumpStatus(pstat);
         }
-        internal void SetPumpStatFlowAccum(EN_PSTAT pstat, double flow, double accum)
+        internal void SetPumpStatFlowAccum(EN_PSTAT pstat, double flow = 0, double accum = 0)
         {
-            if ((int)pstat < (int)EN_PSTAT.INJECT) {
-                if ((int)PumpStat >= (int)EN_PSTAT.INJECT) {
+            if ((int)pstat < (int)EN_PSTAT.FASTFWD) {
+                if ((int)PumpStat >= (int)EN_PSTAT.FASTFWD) {
                     SetAgentFlow(0.0);
                     var bolus = accum - PumpItem.PumpAccum;
                     if (bolus > 0.0) {
@@ -493,8 +493,8 @@ namespace usp
                 }
                 return age;
             }
-            if (path == null && CaltetiaCtrls.CaltetiaEnv.Conf.ContainsKey("CaltetiaTextFileName"))
-                path = CaltetiaCtrls.CaltetiaEnv.Conf["CaltetiaTextFileName"];
+            if (path == null && CaltetiaCtrls.CaltetiaEnv.Conf.ContainsKey("CaltetiaTextFile"))
+                path = CaltetiaCtrls.CaltetiaEnv.Conf["CaltetiaTextFile"];
             if (path == null || !System.IO.File.Exists(path)) {
                 if (MessageBox.Show("paperChartファイルが正しく指定されていません\r\n正しいファイルを選択してください", "患者情報取得エラー", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No) return false;
                 var dlg = new Microsoft.Win32.OpenFileDialog() {

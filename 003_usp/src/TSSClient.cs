@@ -57,12 +57,12 @@ namespace usp
 		/// </summary>
 		/// <param name="str"></param>
 		/// <returns></returns>
-		private static byte[] MakeCmdBytes(string str)
+		internal static byte[] MakeCmdBytes(string str)
 		{
 			// XML定義文＋データ部をCRC計算
 			byte[] utf8 = Encoding.UTF8.GetBytes(XML_DEFINITION + str);
 			// The CRC covers the declaration and the body only. STX and ETX are not included.
-			ushort crc = CaltetiaCtrls.CcittCrc.CalcCrc(utf8, utf8.Length);
+			ushort crc = CaltetiaCtrls.CcittCrc.CalcCrc(utf8, utf8.Length, CaltetiaCtrls.CcittCrc.START_XMODEM);
 			// CRCをアルファベット大文字の16進文字列にする
 			byte[] crcbin = Encoding.UTF8.GetBytes(crc.ToString("X4"));
 			// バイナリ化時はSTX＋データ＋CRC＋ETX
@@ -115,7 +115,7 @@ namespace usp
 				return;
 			}
 			// CRCチェック
-			string crc1 = CaltetiaCtrls.CcittCrc.CalcCrc(packet, 0, pktlen - 4).ToString("X4");
+			string crc1 = CaltetiaCtrls.CcittCrc.CalcCrc(packet, 0, pktlen - 4, CaltetiaCtrls.CcittCrc.START_XMODEM).ToString("X4");
 			string crc0 = Encoding.UTF8.GetString(packet, pktlen - 4, 4);
 			if (crc1 != crc0) {
 				CaltetiaCtrls.CaltetiaEnv.Log(string.Format("CRCエラー. 受信バイト:{0}, 計算CRC:{1}, 受信CRC:{2}", pktlen, crc1, crc0));

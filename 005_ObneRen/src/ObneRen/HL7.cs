@@ -27,7 +27,7 @@ namespace ObneRen {
         public OBR obr = null;
         public List<OBX> obx = new List<OBX>();
         public List<CaltetiaNumData> lstData = new List<CaltetiaNumData>();
-        private DateTimeOffset dtoPrevTime = DateTimeOffset.MinValue;
+        private static DateTimeOffset dtoPrevTime = DateTimeOffset.MinValue;   //  前回フレームの監視時刻 ( フレームごとに HL7 を作るので static )
         public static int[] AckLength { get; set; } = null;
         public static int AckMode { get; set;  } = 0;
         public static string AckMsgType { get; set; } = "ACK";

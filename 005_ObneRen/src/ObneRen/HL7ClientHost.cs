@@ -136,7 +136,6 @@ namespace ObneRen
                     await ConnectAsyncCancelable(tcp, _host, _port, ct, ConnectTimeoutMs).ConfigureAwait(false);
                     if (ct.IsCancellationRequested) break;
 
-                    RaiseStatus(HostStatus.Connected, $"Connected to {_host}:{_port}");
                     // A successful connect resets backoff, so a later drop retries after
                     // InitialRetryDelayMs again.
                     delay = InitialRetryDelayMs;
@@ -153,6 +152,8 @@ namespace ObneRen
                     };
 
                     _session = session;
+                    // Raised once the session is set, so SendHL7Async works from the Connected handler on.
+                    RaiseStatus(HostStatus.Connected, $"Connected to {_host}:{_port}");
                     session.Start();
 
                     // Waits for the remote to drop or for StopAsync; on cancel the live session is

@@ -8,142 +8,91 @@ using CaltetiaCtrls;
 namespace ObneRen
 {
     /// <summary>
-    /// HL7受信（TCPサーバ）
-    /// - 受信セマンティクス（HL7をClientに送って返事を書く）は持たない
-    /// - 受信MLLP(VT..FS CR)だけ抜ける
-    /// - コネクション管理/切断検知/公開用イベントを用意
+    /// TcpListener ベースのサーバー。HL7ServerHost の受信・切断イベントを中継する。
     /// </summary>
-    public sealed class HL7Server : IDisposable
+    public sealed class HL7Server : HL7HostInterface
     {
-        private readonly IPAddress address;
-        private readonly int port;
+        private readonly HL7ServerHost _server;
 
-        private TcpListener? _listener;
-        private CancellationTokenSource? _cts;
-        private Task? _acceptLoopTask;
+        /// <summary>
+        /// Empty default handlers let the events be raised without a null check, even when nobody
+        /// subscribed.
+        /// </summary>
+        public event EventHandler<HostStatusEventArgs> StatusChanged = delegate { };
+        public event EventHandler<HL7RecvEventArgs> HL7Received = delegate { };
+        public event EventHandler<byte[]> Received = delegate { };
 
-        public event EventHandler<HostStatusEventArgs>? StatusChanged;
-        public event EventHandler<HL7RecvEventArgs>? HL7Received;
-        public event EventHandler<byte[]?>? Received;
-
-        public HL7Server(IPAddress address, int port)
+        public HL7Server(IPAddress ip, int port)
         {
-            this.address = address;
-            this.port = port;
+            _server = new HL7ServerHost(ip, port);
+
+            // Forwarding through a lambda makes this object the sender, unlike HL7Client, which
+            // hands handlers to the inner host.
+            _server.HL7Received += (s, e) => {
+                HL7Received(this, e); // ← ここに集約
+            };
+            _server.Received += (s, data) => {
+                Received(this, data);
+            };
+
+            // A server has no connection of its own, so one client leaving is reported as
+            // Disconnected while listening goes on.
+            _server.ClientDisconnected += (s, remote) =>
+                StatusChanged(this, new HostStatusEventArgs(HostStatus.Disconnected, "Client disconnected: " + remote));
         }
 
         public void Start()
         {
-            if (_acceptLoopTask != null)
-                return;
-
-            _cts = new CancellationTokenSource();
-            _acceptLoopTask = Task.Run(() => AcceptLoopAsync(_cts.Token));
-        }
-
-        public void Stop()
-        {
-            _cts?.Cancel();
-            try { _listener?.Stop(); } catch { }
+            _server.Start();
+            // Connected here means the listener has started, not that any client has connected
+            // yet.
+            StatusChanged(this, new HostStatusEventArgs(HostStatus.Connected, "Server listening"));
         }
 
         public async Task StopAsync()
         {
-            try { _cts?.Cancel(); } catch { }
-            try { _listener?.Stop(); } catch { }
-
-            var t = _acceptLoopTask;
-            if (t != null)
-            {
-                try
-                {
-                    // 止まらない実装だとここで固まるので事故防止でタイムアウトを入れておく
-                    var finished = await Task.WhenAny(t, Task.Delay(3000)).ConfigureAwait(false);
-                    if (finished == t)
-                    {
-                        // ここに来たら t は完了している
-                        await t;
-                    }
-                    else
-                    {
-                        CaltetiaEnv.Log($"Server StopAsync timeout");
-                    }
-                }
-                catch
-                {
-                    // 例外はRecvLoop側で拾う設計ならここは握りつぶしでOK
-                }
-            }
+            // Stopped is raised twice, before and after the sessions are shut down.
+            StatusChanged(this, new HostStatusEventArgs(HostStatus.Stopped, $"Server stopping..."));
+            await _server.StopAsync().ConfigureAwait(false);
+            StatusChanged(this, new HostStatusEventArgs(HostStatus.Stopped, $"Server stopped"));
         }
 
-        private async Task AcceptLoopAsync(CancellationToken ct)
+        public Task SendHL7Async(string hl7)
         {
-            try
-            {
-                _listener = new TcpListener(IPAddress.Any, port);
-                _listener.Start();
-
-                while (!ct.IsCancellationRequested)
-                {
-                    var client = await _listener.AcceptTcpClientAsync().ConfigureAwait(false);
-
-                    // NoDelay が欲しいなら有効化（HL7は待たされると困ることが多い）
-                    try { client.NoDelay = true; } catch { }
-
-                    var session = new HL7Session(client);
-
-                    // ロギング等に必要（セッション側でRemoteEndPointが取れないことがある）
-                    ReceivedFromClient(client.Client.RemoteEndPoint, session);
-
-                    session.Disconnected += (s, ev) =>
-                    {
-                        StatusChanged?.Invoke(this, new HostStatusEventArgs(HostStatus.ClientDisconnected, $"{ev}"));
-                    };
-
-                    // 外に見えるのは「受けたメッセージ」だけ（ここはservice層）
-                    // 内部状態は隠す：Server/Clientが自由に触らない
-                    session.HL7Received += (_, ev2) =>
-                    {
-                        HL7Received?.Invoke(this, ev2);
-                    };
-
-                    session.Received += (_, data) =>
-                    {
-                        Received?.Invoke(this, data);
-                    };
-
-                    session.Start();
-                }
-            }
-            catch (ObjectDisposedException)
-            {
-                // Stopで正常終了
-            }
-            catch (SocketException)
-            {
-                // Stop中はAcceptTcpClientAsyncが例外になることがある
-            }
-            catch (Exception e)
-            {
-                StatusChanged?.Invoke(this, new HostStatusEventArgs(HostStatus.Error, e.Message));
-            }
-        }
-
-        private void ReceivedFromClient(EndPoint? endPoint, HL7Session s)
-        {
-            StatusChanged?.Invoke(this, new HostStatusEventArgs(HostStatus.ClientConnected, $"<= {endPoint} "));
-            Received?.Invoke(this, null);
+            // Replies cannot be sent in server mode because no session is chosen to send to.
+            throw new NotSupportedException("SendHl7Async is supported only in client mode.");
         }
 
         public void Dispose()
         {
-            try { this.Stop(); } catch { }
-            _cts?.Dispose();
-            _cts = null;
-            _listener = null;
-            _acceptLoopTask = null;
+            _server.Dispose();
         }
     }
+
+    public interface HL7HostInterface : IDisposable
+    {
+        event EventHandler<HostStatusEventArgs> StatusChanged;
+        event EventHandler<HL7RecvEventArgs> HL7Received;
+        event EventHandler<byte[]> Received;
+
+        void Start();
+        Task StopAsync();
+
+        /// <summary>
+        /// 単一HL7メッセージを送信（Client時はTCPで送信、Server時は未対応）
+        /// </summary>
+        Task SendHL7Async(string hl7);
+    }
+
+	public enum HostStatus
+	{
+		Stopped,
+		Connecting,
+		Connected,
+		Retrying,
+		Disconnected,
+		Faulted
+	}
 
     public sealed class HostStatusEventArgs : EventArgs
     {

@@ -113,6 +113,8 @@ namespace ObneRen
             {
                 return; // すでに閉じている
             }
+            // .NET Framework の ReadAsync はトークンでは止まらないので、キャンセルでソケットを閉じて読み込みを終わらせる
+            ct.Register(() => { try { _tcp.Close(); } catch { } });
             var buf = new byte[8192];
             var hl7recv = new List<byte>(32 * 1024);
 

@@ -33,7 +33,7 @@ namespace Vista300 {
         public override bool MonitorStart() {
             base.MonitorStart();
             CaltetiaWindow.Caltetia.IsMonitoring = true;
-            int port = (CaltetiaEnv.ListenPort > 0) ? CaltetiaEnv.ListenPort : (Int32.TryParse(CaltetiaEnv.Conf["ListenPort"], out int prt)) ? prt : DEFAULT_LISTEN_PORT;
+            int port = (CaltetiaEnv.ListenPort > 0) ? CaltetiaEnv.ListenPort : (CaltetiaEnv.Conf.TryGetValue("ListenPort", out string lp) && Int32.TryParse(lp, out int prt)) ? prt : DEFAULT_LISTEN_PORT;
             hl7host?.Dispose();
             hl7host = new ObneRen.HL7Server(IPAddress.Any, port);
             hl7host.StatusChanged += (s, ev) => {
@@ -41,7 +41,7 @@ namespace Vista300 {
                 CaltetiaWindow.Caltetia.StatusMessage = ev.Message;
             };
             hl7host.HL7Received += async (s, ev) => {
-                BaseCtrl.SetRecvText(ev.HL7Text);
+                Dispatcher.Invoke(() => BaseCtrl.SetRecvText(ev.HL7Text));    //  受信スレッドから呼ばれる ( 追記表示は UI スレッドのみ )
                 HL7 hl7 = new ObneRen.HL7(ev.HL7Text);
                 var ss = ev.HL7session;
                 if (ss != null && !string.IsNullOrEmpty(hl7.AckText)) {
