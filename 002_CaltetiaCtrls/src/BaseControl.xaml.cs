@@ -277,8 +277,10 @@ namespace CaltetiaCtrls
             }
 
             // If the dialog is cancelled, logfn is null. The old listener has already been
-            // removed, so file logging stops and "LogFile" is stored as null.
-            CaltetiaEnv.Conf["LogFile"] = logfn;
+            // removed, so file logging stops and "LogFile" is removed (a null value would make
+            // ParseConfFile throw on the next settings reload).
+            if (logfn != null) CaltetiaEnv.Conf["LogFile"] = logfn;
+            else CaltetiaEnv.Conf.Remove("LogFile");
         }
 
         /// <summary>

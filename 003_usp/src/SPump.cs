@@ -325,10 +325,11 @@ namespace usp
                     if (pa == null) return;
                 }
                 CaltetiaCtrls.CaltetiaEnv.Log("TCI Started. SetTciAgent: " + pa.AgentName);
-                if (cbx != null) cbx.SelectedItem = pa;
+                // TE371Data calls this from the serial port's receive thread
+                if (cbx != null) Dispatcher.Invoke(() => cbx.SelectedItem = pa);
             } else {
                 CaltetiaCtrls.CaltetiaEnv.Log("TCI Stopped. SetDefaultAgent: " + _defaultAgent.AgentName);
-                if (cbx != null) cbx.SelectedItem = _defaultAgent;
+                if (cbx != null) Dispatcher.Invoke(() => cbx.SelectedItem = _defaultAgent);
             }
         }
         volatile bool _isSetMessage = false;
