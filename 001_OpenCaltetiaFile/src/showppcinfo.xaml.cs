@@ -117,9 +117,10 @@ namespace OpenCaltetiaFile
             if (caltetiaFileName != null)
             {
                 caltetiaInfoToItemClass(caltetiaFileName, custumItems);
-                // The lists are refilled in place, so the current tab's source is assigned again
-                // to show the new contents.
+                // The lists are refilled in place: the ListView still holds the same list, so its
+                // items are refreshed to show the new contents.
                 selectCaltetiaInfoItem(CaltetiaInfoTabCtrl.SelectedIndex);
+                CaltetiaInfoListView.Items.Refresh();
             }
         }
 

@@ -227,7 +227,7 @@ namespace usp
                 // falls on calls 2, 4 and 6 (3 to 2 to 1 to 0), and the next step begins on call
                 // 6.
                 if ( ( ++_seqElapseTime % 2 ) == 0 ) {
-                    if ( --_seqRestTime < 1 )
+                    if ( --SeqRestTime < 1 )
                     {
                         SetSeqStep( ++SeqStep );
                     }
@@ -560,7 +560,7 @@ namespace usp
             // SeqStep follows the selected row, so a sequence can start partway down the list.
             SeqStep = ASeqItemLv.SelectedIndex;
             var ent = ASeqItemLv.SelectedItem as SeqAgentDose;
-            _seqRestTime = ent.ReqTime;
+            SeqRestTime = ent.ReqTime;
 
             PumpItem.CFlow = ent.Flow;
             PumpItem.NotifyPropertyChanged("CFlow");
@@ -617,7 +617,7 @@ namespace usp
 
                 // A step with ReqTime 0 ends the sequence but leaves the pump running at that
                 // step's flow; only running past the last step sends STOP.
-                if ( (_seqRestTime = ent.ReqTime) == 0 )
+                if ( (SeqRestTime = ent.ReqTime) == 0 )
                 {
                     IsSeqStarted = false;
                     _seqElapseTime = 0;
@@ -632,7 +632,7 @@ namespace usp
                 DoPumpStop();
                 SeqStep = -1;
                 IsSeqStarted = false;
-                _seqRestTime = 0;
+                SeqRestTime = 0;
                 _seqElapseTime = 0;
                 ASeqItemLv.SelectedIndex = -1;
             }
@@ -707,7 +707,7 @@ namespace usp
                 {
                     // A sequence without an agent name leaves nothing for weight changes to
                     // recalculate.
-                    _seqRestTime = 0;
+                    SeqRestTime = 0;
                     _selectedSequence = null;
                 }
                 
@@ -723,7 +723,7 @@ namespace usp
             {
                 var foe = (sender as ListViewItem).DataContext as SeqAgentDose;
 
-                _seqRestTime = foe.ReqTime;
+                SeqRestTime = foe.ReqTime;
                 PumpItem.CFlow = foe.Flow;
                 PumpItem.NotifyPropertyChanged("CFlow");
                 IsInputData = true;

@@ -84,6 +84,11 @@ namespace usp
 			CaltetiaCtrls.CaltetiaEnv.Log("TSSServer: 切断 " + c.DeviceID);
 			c.Tcp.Close();
 			_clients.Remove(c);
+			// 閉じたクライアントはポンプから外す．再接続すると ParseRecvData が結び付け直す
+			foreach (var p in c.lstTSSPump) {
+				p.tssc = null;
+				p.Disconnected();
+			}
 		}
 
 		/// <summary>
