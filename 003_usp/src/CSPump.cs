@@ -470,15 +470,16 @@ namespace usp
                         _preStat = stat;  // 比較用保存
 
                         // モニターリストの表示更新
-                        Dispatcher.Invoke(() =>
+                        Dispatcher.BeginInvoke((Action)(() =>
                         {
                             // StatButton belongs to the UI thread, so this runs through
-                            // Dispatcher.Invoke. The comparisons depend on the declared order of
-                            // EN_PSTAT values.
+                            // Dispatcher.BeginInvoke, which does not hold this thread while
+                            // PumpControl waits on the UI thread for its reply. The comparisons
+                            // depend on the declared order of EN_PSTAT values.
                             StatButton.IsEnabled = PumpStat >= EN_PSTAT.STOP;
                             StatButton.Content = PumpStat == EN_PSTAT.STOP ? "注入開始"
                                                     : PumpStat >= EN_PSTAT.INJECT ? "注入停止" : "---";
-                        });
+                        }));
                     }
                 }   // if
             }   // moni
@@ -763,10 +764,10 @@ namespace usp
                 return;
             }
 
+            _bWaitRes = true;       // 応答待ちフラグを立てる
+
             _ = Task.Run (() =>
             {
-                _bWaitRes = true;       // 応答待ちフラグを立てる
-
                 ComPort.Write(req); // コマンド発信
 
                 _writeCmd = EN_COM_CMD.COM_MONI;
@@ -809,8 +810,8 @@ namespace usp
             if (PumpType == EN_PUMPTYPE.CSP100)
                 return false;
 
-            // 非同期実行
-            _= Task.Run(() =>
+            // 送信と応答待ちは別スレッドで行い、その終了を待つ
+            Task.Run(() =>
             {
             // 応答待ち終了まで同期
             do { } while (_bWaitRes);
@@ -835,9 +836,9 @@ namespace usp
             // would return at once, before any reply arrives.
             _waitEvent.Reset();
             _bWaitRes = false;      // ポートを解放 この手順が無いとポートが塞がったまま帰ってこない
-            });
+            }).Wait();
 
-            // 直前のコマンド実行結果
+            // このコマンドの実行結果
             return _cmdResult == 0;
         }
 
@@ -973,13 +974,13 @@ namespace usp
         /// <returns>コマンド成否</returns>
         public bool DoPumpFlow(double x)
         {
-            // For x = 2.5 this sends "FLOW00025000" on the 120 and "FLOW0025" on the 110. The cast
-            // truncates, so 1.23456 sends 12345 on the 120. Every other type, CSP100 included,
+            // For x = 2.5 this sends "FLOW00025000" on the 120 and "FLOW0025" on the 110. The value
+            // is rounded, so 1.23456 sends 12346 on the 120. Every other type, CSP100 included,
             // returns false without sending.
             if (PumpType == EN_PUMPTYPE.CSP120)
-                return PumpControl( $"FLOW{(int)(10000 * x):D8}");
+                return PumpControl( $"FLOW{(int)Math.Round(10000 * x):D8}");
             else if (PumpType == EN_PUMPTYPE.CSP110)
-                return PumpControl($"FLOW{(int)(10 * x):D4}");
+                return PumpControl($"FLOW{(int)Math.Round(10 * x):D4}");
 
             return false;
         }

@@ -2,6 +2,7 @@ using CaltetiaCtrls;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -61,7 +62,7 @@ namespace usp
                 else if (len > 8)
                     _pumpID = id.Substring(0, 8);
                 else if (len < 8)
-                    _pumpID = JmsDefPumpID.Substring(8 - id.Length) + id;
+                    _pumpID = JmsDefPumpID.Substring(id.Length) + id;
             }
 
             SetPumpType(EN_PUMPTYPE.JMS, "JMS", _pumpID);
@@ -148,20 +149,19 @@ namespace usp
                 int rdLen = ComPort.Read(_tmpBuf, 0, rdsz);
                 int offs = 0;
 
-                // A new frame can start only at STX; bytes before it are skipped. A nonzero
-                // _rcvOffs means a frame begun in an earlier event is still being filled.
-                if (_rcvOffs == 0 && !getHeader()) return;
+                // A new frame can start only at STX; bytes before it are skipped. An _rcvOffs of 2
+                // or more means a frame begun in an earlier event is still being filled.
+                if (_rcvOffs < 2 && !getHeader()) return;
 
                 while (offs < rdLen)
                 {
                     _rcvBuf[_rcvOffs++] = _tmpBuf[offs++];
                     // A frame ends only at an ETX copied past the declared length, so payload
-                    // bytes equal to ETX do not cut it short. The byte after ETX is the BCC and is
-                    // copied too. E.g. length byte 46 gives _msgLen 48: ETX at index 48, BCC at
-                    // 49, _rcvSize 50.
-                    if (_tmpBuf[offs - 1] == ETX && _rcvOffs > _msgLen)
+                    // bytes equal to ETX do not cut it short. It ends once the byte after ETX, the
+                    // BCC, is copied too, which may come in the next read. E.g. length byte 46
+                    // gives _msgLen 48: ETX at index 48, BCC at 49, _rcvSize 50.
+                    if (_rcvOffs > _msgLen + 1 && _rcvBuf[_rcvOffs - 2] == ETX)
                     {
-                        _rcvBuf[_rcvOffs++] = _tmpBuf[offs++];
                         _rcvSize = _rcvOffs;
                         _rcvOffs = 0;
                         RecvDone(_rcvBuf, _rcvSize);
@@ -173,23 +173,30 @@ namespace usp
 
                 bool getHeader()
                 {
-                    while (_tmpBuf[offs] != STX)
+                    // A read that ended right after STX leaves _rcvOffs at 1: the length byte
+                    // comes first in this read.
+                    if (_rcvOffs == 0)
                     {
-                        if (++offs >= rdLen) return false;
+                        while (_tmpBuf[offs] != STX)
+                        {
+                            if (++offs >= rdLen) return false;
+                        }
+                        _rcvBuf[_rcvOffs++] = _tmpBuf[offs++];
+                        if (offs >= rdLen) return false;
                     }
-                    _rcvBuf[_rcvOffs++] = _tmpBuf[offs++];
-                    if (offs >= rdLen) return false;
                     // _msgLen counts STX and the length byte on top of the length value, so it is
                     // the index where ETX is expected.
                     _msgLen = (_rcvBuf[_rcvOffs++] = _tmpBuf[offs++]) + 2;
                     // Accepts length bytes 13 to 57 only, which keeps a frame well inside the
-                    // 128-byte receive buffer. On rejection the rest of this read is dropped.
+                    // 128-byte receive buffer. On rejection the rest of this read is dropped and
+                    // the next read looks for STX again.
                     if (_msgLen > 14 && _msgLen < 60)
                     {
                         return true;
                     }
                     else
                     {
+                        _rcvOffs = 0;
                         SetInfoMessage($"受信電文長でエラーが発生しました:{_msgLen - 2}", 0);
                         return false;
                     }
@@ -198,7 +205,7 @@ namespace usp
 
             int btr;
             while ((btr = ComPort.BytesToRead) > 0)
-                readData(btr);
+                readData(Math.Min(btr, BufSize));
         }
         private void RecvDone(byte[] buf, int len)
         {
@@ -230,9 +237,9 @@ namespace usp
             }
             else if (PumpStat >= EN_PSTAT.DETECT)
             {
-                // Copied because _rcvBuf is overwritten by the next frame.
-                this._replyData = new byte[len];
-                Array.Copy(buf, this._replyData, len);
+                // Copied because _rcvBuf is overwritten by the next frame, and published only
+                // once filled.
+                this._replyData = buf.Take(len).ToArray();
 
                 int ss = buf[15];
                 EN_PSTAT pstat = PumpStat;

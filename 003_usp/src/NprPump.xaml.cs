@@ -88,8 +88,16 @@ namespace usp
             {
                 do
                 {
-                    int rcsz = await ns.ReadAsync(recv, 0, recv.Length);
-                    // A zero-byte read means the peer closed the link. A fresh TcpClient is left
+                    int rcsz;
+                    try { rcsz = await ns.ReadAsync(recv, 0, recv.Length); }
+                    catch (Exception)
+                    {
+                        // A client that Disconnected already closed is left as it set it.
+                        if (Tcp != tcp) return;
+                        rcsz = 0;
+                    }
+                    // A zero-byte read, or a read that failed on a reset link, means the peer
+                    // closed the link. A fresh TcpClient is left
                     // in Tcp so OnTimer's reconnect check, which needs a non-null unconnected
                     // client, can retry.
                     if(rcsz == 0)
@@ -295,8 +303,7 @@ namespace usp
             byte comm = buf[9];
             // The reply is kept even when it is an error reply, so GetRecvMessage and GetDispItem
             // show the last frame received.
-            _replyData = new byte[len];
-            Array.Copy(buf, _replyData, len);
+            _replyData = buf.Take(len).ToArray();
 
             if (comm == 0xff)
             {
@@ -432,10 +439,10 @@ namespace usp
             }
             else if(u == 1 || u == 2 || u == 3)
             {
-				// Reads bytes 24 and 25 low byte first, at 0.1 per count: 0x10 0x27 gives 10000,
-				// so 1000.0.
-				var DTm = 0.1 * (_replyData[24] + (_replyData[25] << 8));
-				var VTm = 0.1 * (_replyData[26] + (_replyData[27] << 8));
+				// The drug amount (bytes 63 to 66) and solution volume (68 to 71), as RecvDone
+				// reads them.
+				var DTm = Cal.Bin2Dbl(0.01, _replyData[63], _replyData[64], _replyData[65], _replyData[66]);
+				var VTm = Cal.Bin2Dbl(0.01, _replyData[68], _replyData[69], _replyData[70], _replyData[71]);
                 PumpItem.AgentDose = CurrentAgent.AgentDose = DTm;
                 PumpItem.AgentVolume = CurrentAgent.AgentVolume = VTm;
                 var un = u switch { 1 => "μg/kg/min", 2 => "mg/kg/hr", 3 => "μg/kg/hr", _ => "ml/hr" };

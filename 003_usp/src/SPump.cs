@@ -19,7 +19,7 @@ namespace usp
         internal static int ExtendedMode = 0;
         internal static string TciAgentName = "0106?ﾃﾞｨﾌﾟﾘﾊﾞﾝ1%,500,50,mg/hr,1";
         internal static int TciAverage = 300;
-        internal static string[] TciParamName = { "Vdip", "CTdip", "CBdip", "CEdip" };
+        internal static string[] TciParamName = { "Vdip", "CTdip", "CBdip", "CEdip", "TCI Ct,0,0,μg/ml" };
         public static List<CaltetiaCtrls.CaltetiaAgent> AgentList { get; set; }
         public static List<SPump> PumpList { get; set; }
         public static List<AgentSequence> AgentSeqList = new List<AgentSequence>();
@@ -328,18 +328,21 @@ namespace usp
                 // TE371Data calls this from the serial port's receive thread
                 if (cbx != null) Dispatcher.Invoke(() => cbx.SelectedItem = pa);
             } else {
-                CaltetiaCtrls.CaltetiaEnv.Log("TCI Stopped. SetDefaultAgent: " + _defaultAgent.AgentName);
+                CaltetiaCtrls.CaltetiaEnv.Log("TCI Stopped. SetDefaultAgent: " + _defaultAgent?.AgentName);
                 if (cbx != null) Dispatcher.Invoke(() => cbx.SelectedItem = _defaultAgent);
             }
         }
         volatile bool _isSetMessage = false;
+        int _infoMessageNo;
         internal async void SetInfoMessage(string newMsg, int nTime = 0)
         {
             if (nTime == 0) nTime = 60000;
             DlgMessage = newMsg;
             _isSetMessage = true;
+            var no = System.Threading.Interlocked.Increment(ref _infoMessageNo);
             await System.Threading.Tasks.Task.Delay(nTime);
-            _isSetMessage = false;
+            // A newer message keeps the flag for its own time.
+            if (no == _infoMessageNo) _isSetMessage = false;
         }
         internal void SetPumpStatus(EN_PSTAT stat)
         {
@@ -500,7 +503,7 @@ namespace usp
                 if (MessageBox.Show("paperChartファイルが正しく指定されていません\r\n正しいファイルを選択してください", "患者情報取得エラー", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No) return false;
                 var dlg = new Microsoft.Win32.OpenFileDialog() {
                     Title = "paperChartのデータファイルを選択してください",
-                    Filter = "paperChartデータファイル|*.txt|すべてのファイル|*,*",
+                    Filter = "paperChartデータファイル|*.txt|すべてのファイル|*.*",
                     FilterIndex = 1,
                 };
                 if (dlg.ShowDialog() == true)
@@ -517,7 +520,7 @@ namespace usp
                 if (double.TryParse(pf.GetItemStr("体重"), out double w)) Patient.Weight = w;
                 var age = pf.GetItemStr("生年月日");
                 if (!string.IsNullOrEmpty(age)) Patient.Age = calcAge(age);
-                PumpItem.SetBodyWeight(w);
+                PumpItem.SetBodyWeight(Patient.Weight);
                 PumpItem.RecalcFromFlow();
                 return true;
             }

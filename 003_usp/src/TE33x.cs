@@ -19,9 +19,9 @@ namespace usp
             base.Recv( bin );
 
             if ( nSub == 0 ) {       // Event 21 Response Packet
-                // Status byte 1 maps to START and 2 to STANDBY; any other value, including 0, is
-                // treated as STOP.
-                int preStat = bin[13] == 1 ? (int)EN_PSTAT.START : ( bin[13] == 2 ? (int)EN_PSTAT.STANDBY : (int)EN_PSTAT.STOP );
+                // Status byte 1 maps to START, 2 to FASTFWD and 4 to STANDBY, as the 動作状態
+                // table reads it; any other value, including 0, is treated as STOP.
+                int preStat = bin[13] == 1 ? (int)EN_PSTAT.START : ( bin[13] == 2 ? (int)EN_PSTAT.FASTFWD : ( bin[13] == 4 ? (int)EN_PSTAT.STANDBY : (int)EN_PSTAT.STOP ) );
                 // Flow comes from bytes 9-10 and accumulated volume from bytes 11-12, both scaled
                 // by 0.1.
                 pump.SetPumpStatFlowAccum( (EN_PSTAT)preStat, Cal.Bin2Dbl( 0.1, bin[9], bin[10] ), Cal.Bin2Dbl( 0.1, bin[11], bin[12] ) );
@@ -106,7 +106,7 @@ namespace usp
             if ( nSub == 0 ) {
                 // In this protocol the state byte is 21, flow is bytes 11-12, and the accumulated
                 // volume is the four bytes 17-20.
-                int preStat = bin[21] == 1 ? (int)EN_PSTAT.START : ( bin[21] == 2 ? (int)EN_PSTAT.STANDBY : (int)EN_PSTAT.STOP );
+                int preStat = bin[21] == 1 ? (int)EN_PSTAT.START : ( bin[21] == 2 ? (int)EN_PSTAT.FASTFWD : (int)EN_PSTAT.STOP );
                 pump.SetPumpStatFlowAccum( (EN_PSTAT)preStat, Cal.Bin2Dbl( 0.1, bin[11], bin[12] ), Cal.Bin2Dbl( 0.1, bin[17], bin[18], bin[19], bin[20] ) );
             }
 
@@ -149,7 +149,7 @@ namespace usp
             if ( nSub == 0 ) {
                 // Same field layout as TE-161S: the state byte is 21, flow is bytes 11-12, and
                 // accumulated volume is bytes 17-20.
-                int preStat = bin[21] == 1 ? (int)EN_PSTAT.START : ( bin[21] == 2 ? (int)EN_PSTAT.STANDBY : (int)EN_PSTAT.STOP );
+                int preStat = bin[21] == 1 ? (int)EN_PSTAT.START : ( bin[21] == 2 ? (int)EN_PSTAT.FASTFWD : (int)EN_PSTAT.STOP );
                 pump.SetPumpStatFlowAccum( (EN_PSTAT)preStat, Cal.Bin2Dbl( 0.1, bin[11], bin[12] ), Cal.Bin2Dbl( 0.1, bin[17], bin[18], bin[19], bin[20] ) );
             }
 

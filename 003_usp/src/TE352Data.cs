@@ -33,9 +33,9 @@ namespace usp
             if (nSub == 0)  // 01H コマンド・サブコマンド（情報他）
             {
                 // The high nibble of the first payload byte is the run state: 1 is RUN, 2 is
-                // STANDBY and anything else is STOP.
+                // PRIMING, 3 is STANDBY and anything else is STOP.
                 byte b8 = (byte)(bin[8] >> 4 & 0x0f);
-                EN_PSTAT est = (b8 == 0x01) ? EN_PSTAT.RUN : ((b8 == 0x02) ? EN_PSTAT.STANDBY : EN_PSTAT.STOP);
+                EN_PSTAT est = (b8 == 0x01) ? EN_PSTAT.RUN : ((b8 == 0x02) ? EN_PSTAT.PRIMING : ((b8 == 0x03) ? EN_PSTAT.STANDBY : EN_PSTAT.STOP));
                 pump.SetPumpStatFlowAccum(est, Cal.Bin2Dbl(0.1, bin[9], bin[10]), Cal.Bin2Dbl(0.1, bin[11], bin[12]));
                 return 1;
             }

@@ -60,7 +60,8 @@ namespace usp
                 var b10 = bin[10];
                 isTciMode = ((b10 & 0x02) != 0);
                 var b = bin[9];
-                pmpStat = (b == 0x01) ? EN_PSTAT.RUN : ((b == 0x04) ? EN_PSTAT.STANDBY : EN_PSTAT.STOP);
+                // As the 動作状態 table reads it: 1 running, 2 priming, 3 standby, 4 bolus.
+                pmpStat = (b == 0x01) ? EN_PSTAT.RUN : ((b == 0x02) ? EN_PSTAT.PRIMING : ((b == 0x03) ? EN_PSTAT.STANDBY : ((b == 0x04) ? EN_PSTAT.FASTFWD : EN_PSTAT.STOP)));
                 pmpFlow = Cal.Bin2Dbl((((b10 & 0x04) != 0) ? 0.01 : 0.1), bin[21], bin[22]);
                 if (isTciMode)
                 {

@@ -84,7 +84,7 @@ namespace usp
             {
                 if ((err1 & 0x01) == 0x01)
                 {
-                    errstr = errstr + str + "エラー ";
+                    errstr = errstr + str + " ";
                 }
                 err1 >>= 1;
             }

@@ -155,7 +155,8 @@ namespace usp
 
             if (d == STX)   //0xFF
             {
-                if (_te != null)
+                // The error code and number are bytes 8 and 9.
+                if (_te != null && tatarray.Length > 9)
                 {
                     _te.OnRecvError(tatarray[8], tatarray[9]);  //Error code。Error number
                 }

@@ -65,6 +65,11 @@ namespace usp
                 return InfoSBar.Content = newMsg;
             });
             await Task.Delay(nTime);
+            // Cleared after its time unless a newer message has replaced it.
+            this.Dispatcher.Invoke(() =>
+            {
+                if (InfoSBar.Content as string == newMsg) InfoSBar.Content = null;
+            });
         }
 
         private void UpdateBtn_Click(object sender, RoutedEventArgs e)

@@ -183,11 +183,12 @@ namespace usp
             if (_initData.TryGetValue("TciParam", out var tciParam))
             {
                 // The split makes at most 5 parts, so any further commas stay in the fifth part;
-                // fewer than 4 parts leaves TciParamName unchanged.
+                // fewer than 4 parts leaves TciParamName unchanged, and 4 parts keep the default
+                // fifth (the Ct agent).
                 var xx = tciParam.Split(new[] { ',' }, 5);
                 if (xx.Length >= 4)
                 {
-                    SPump.TciParamName = xx;
+                    xx.CopyTo(SPump.TciParamName, 0);
                 }
             }
             // 連続投与プロトコルの指定があったとき
