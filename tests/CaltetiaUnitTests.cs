@@ -6,6 +6,18 @@ namespace Tests
     public class CaltetiaUnitTests
     {
         [Fact]
+        public void CommEmptyReadAfterSplitLineEndingWaitsForNextByte()
+        {
+            var comm = new CaltetiaComm(null);
+            comm.InitReadBuffer();
+            var cr = new byte[] { (byte)'a', 0x0D };
+            comm.RecvLineData(cr, 2);
+            comm.RecvLineData(new byte[0], 0);
+            comm.RecvAdditionalByte(cr, 2);
+            comm.RecvAdditionalByte(new byte[0], 0);
+        }
+
+        [Fact]
         public void ItemUnitReadsUnitNameOrHexCode()
         {
             Assert.Equal(0x0AA0u, new CaltetiaItemUnit("HR,bpm").Unit);

@@ -50,11 +50,21 @@ namespace Tests
             Assert.Equal(new DateTime(2023, 11, 15, 7, 13, 20), UnixTime.FromUnixTime("1700000000"));
             Assert.Throws<FormatException>(() => UnixTime.FromUnixTime("17e8"));
             Assert.Equal(1700000000, UnixTime.GetUnixTime(new DateTime(2023, 11, 14, 22, 13, 20, DateTimeKind.Utc)));
-            // FromUnixTime's result is marked Utc, so going back keeps the 9 hours.
-            Assert.Equal(1700000000 + 32400, UnixTime.GetUnixTime(UnixTime.FromUnixTime(1700000000)));
-            // Now() counts local wall-clock time.
-            var offset = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalSeconds;
-            Assert.InRange(UnixTime.Now() - UnixTime.GetUnixTime(DateTime.Now) - offset, -1, 1);
+            // On a machine in Japan time the wall clock goes back to the same Unix time, and
+            // Now() is real Unix time.
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(1700000000, UnixTime.GetUnixTime(UnixTime.FromUnixTime(1700000000)));
+                Assert.InRange(UnixTime.Now() - UnixTime.GetUnixTime(DateTime.Now), -1, 1);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }

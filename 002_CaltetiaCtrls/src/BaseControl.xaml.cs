@@ -65,9 +65,9 @@ namespace CaltetiaCtrls
             // appendMode is switched by the "受信データを追記表示" menu item.
             if (appendMode)
             {
-                // This touches the TextBox directly, unlike SetTbxText and AppendTbxText, so it
-                // must be called on the UI thread.
-                tbxRawData.AppendText(text);
+                // Called as a static method: member-call syntax would bind to TextBox's own
+                // AppendText, which is not marshaled to the UI thread.
+                TextBoxExtensions.AppendText(tbxRawData, text);
             }
             else
             {
@@ -257,6 +257,7 @@ namespace CaltetiaCtrls
                     if (((TraceListener)t).Name == "CaltetiaTraceListener")
                     {
                         Trace.Listeners.Remove(((TraceListener)t));
+                        ((TraceListener)t).Close();     // 前のログファイルを閉じる
                         break;
                     }
                 }

@@ -255,7 +255,7 @@ namespace CaltetiaCtrls
           if (defStopBits != null) Comm.StopBits = (StopBits)defStopBits;
           if (defDataBits != null) Comm.DataBits = (int)defDataBits;
           // get arguments
-          Comm.PortName = sar[0].Trim();
+          Comm.PortName = sar[0].Trim().ToUpper();
           CaltetiaEnv.Log(Comm.PortName + "が指定されました");
           // Settings follow as ":/bps/parity/stop/data", for example "COM3:/19200/e/1/8". The
           // leading '/' leaves ar[0] empty, and trailing fields may be left out.
@@ -263,8 +263,9 @@ namespace CaltetiaCtrls
             var ar = sar[1].Split('/');
             if (int.TryParse(ar[1], out var bps))
               Comm.BaudRate = bps;
-            if (ar.Length > 2) {
+            if (ar.Length > 2 && ar[2].Length > 0) {
               // Parity is picked by its first letter; anything else, 'n' included, means None.
+              // An empty field keeps the current parity.
               Comm.Parity = (ar[2].ToLower()[0]) switch {
                 's' => Parity.Space,
                 'o' => Parity.Odd,
@@ -592,8 +593,8 @@ namespace CaltetiaCtrls
     }
     private int SetCaltetiaNumData(byte[] buf, ref int offs, CaltetiaNumData pnd) {
       // Paired data writes one entry per non-null slot, joined by 0xff only when a later slot
-      // follows. If every slot is null, nothing is written. Unpaired data always writes slot 0
-      // alone, so a value held in slot 1 or 2 goes out as zero.
+      // follows. If every slot is null, nothing is written. Unpaired data writes its first
+      // non-null slot alone, slot 0 when all are null.
       if (pnd.isPaired) {
         for (int i = 0; i < 3; i++) {
           if (pnd.Data[i] != null) {
@@ -604,7 +605,7 @@ namespace CaltetiaCtrls
         }
       }
       else
-        AddItemData(ref offs, 0);
+        AddItemData(ref offs, (byte)Math.Max(0, Array.FindIndex(pnd.Data, d => d != null)));
       return offs;
       // Local method //
       int AddItemData(ref int ofx, byte index) {

@@ -31,7 +31,7 @@ namespace CaltetiaCtrls
                 // next DataReceived event.
                 int len = BytesToRead;
                 byte[] buf = new byte[len];
-                Read(buf, 0, len);
+                len = Read(buf, 0, len);
                 CaltetiaEnv.Log("Comm_DataReceived: " + len);
                 CaltetiaEnv.SaveRawData(buf, len);
                 ParseRecvData(buf, len);
@@ -138,13 +138,13 @@ namespace CaltetiaCtrls
             int i = 0;
 
             // 改行の途中でデータが切れた場合
-            if ((nEtc == 1) && PutRecvByte(buf[i++]) == EOL[1])
+            // nEtc is cleared by the first byte of the next read, whatever it is; a byte other
+            // than EOL[1] stays in the message and the line goes on.
+            if ((nEtc == 1) && len > 0 && (nEtc = 0) == 0 && PutRecvByte(buf[i++]) == EOL[1])
             {
                 if (EOL.Length == 2)
                 {
                     RecvDone();
-                    // If the first byte is not EOL[1], nEtc stays 1 and that byte is treated as
-                    // part of the next message.
                     nEtc = 0;
                 }
             }
@@ -223,7 +223,7 @@ namespace CaltetiaCtrls
             int i = 0;
 
             // 改行の途中でデータが切れた場合
-            if ((nEtc == 1) && (nEtc = 0) == 0 && PutRecvByte(buf[i++]) == EOL[1])
+            if ((nEtc == 1) && len > 0 && (nEtc = 0) == 0 && PutRecvByte(buf[i++]) == EOL[1])
             {
                 // After the line ending, exactly AdditionalLength more bytes belong to the message
                 // before it is passed on.

@@ -26,16 +26,16 @@ namespace CaltetiaCtrls {
         public static readonly Dictionary<string, string> Items = new Dictionary<string, string>();
         public static readonly Dictionary<string, CaltetiaItemUnit> ItemUnit = new Dictionary<string, CaltetiaItemUnit>();
 
+        /// <summary>
+        /// Checked only after every argument has been read: "hwnd=" and "start=" may come in either
+        /// order, and both must be set before this returns true.
+        /// </summary>
         public static bool IsStartByPaperChart { get; private set; } = false;
 
         public static string CaltetiaPortName { get; private set; } = null;
         public static int CaltetiaBaudRate { get; private set; } = 0;
         public static bool IsVisible = false;
         public static int ReqInterval = 0;
-        /// <summary>
-        /// Checked only after every argument has been read: "hwnd=" and "start=" may come in either
-        /// order, and both must be set before this returns true.
-        /// </summary>
         public static bool IsSuppressZero = true;
 
         public static int ListenPort = 0;
@@ -68,7 +68,6 @@ namespace CaltetiaCtrls {
                         if (Int32.TryParse(v, System.Globalization.NumberStyles.HexNumber, null, out int hwnd)) {
                             NvHwnd = (IntPtr)hwnd;
                             FrameHwnd = Win32Api.GetParent(NvHwnd);
-                            IsStartByPaperChart = true;
                         }
                     } else if (k == "start") {  // NV.exe の起動時刻
                         Int32.TryParse(v, out _unixStartTime);
@@ -83,6 +82,7 @@ namespace CaltetiaCtrls {
                     Argv[k] = null;
                 }
             }
+            IsStartByPaperChart = NvHwnd != IntPtr.Zero && _unixStartTime != 0;
         }
         /**
          * NV.exe の相対位置から conf/ フォルダがあるフォルダを見つけて絶対パスにして戻す
@@ -399,7 +399,7 @@ namespace CaltetiaCtrls {
         /// <param name="exePath">実行する '*.exe' の絶対パス</param>
         /// <returns>起動した exePath プロセスに 最初に見つけた ハンドル(なければ IntPtr.Zero)</returns>
         public static IntPtr GetNvHwndWithExecNv(string exePath) {
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.FileName = exePath;
             process.StartInfo.Arguments = "";
             process.StartInfo.UseShellExecute = false;

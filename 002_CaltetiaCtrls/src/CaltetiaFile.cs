@@ -93,12 +93,12 @@ namespace CaltetiaCtrls
                             continue;
                         case "demographs":
                             // Section bodies are the following lines that start with a tab; the
-                            // loop stops at the first other line so the outer loop can read it as
-                            // a header. An empty line here would throw on l[0].
+                            // loop stops at the first other line, an empty one included, so the
+                            // outer loop can read it as a header.
                             while (i < max)
                             {
                                 l = lines[i + 1];
-                                if (l[0] != TAB)
+                                if (l.Length == 0 || l[0] != TAB)
                                     break;
 
                                 // Splitting on both tab and "==" with empty parts removed turns
@@ -114,7 +114,7 @@ namespace CaltetiaCtrls
                             while (i < max)
                             {
                                 l = lines[i + 1];
-                                if (l[0] != TAB)
+                                if (l.Length == 0 || l[0] != TAB)
                                     break;
 
                                 string[] ss = l.Split(new string[] { "\t", "==" }, StringSplitOptions.RemoveEmptyEntries);
@@ -130,7 +130,7 @@ namespace CaltetiaCtrls
                             while (i < max)
                             {
                                 l = lines[i + 1];
-                                if (l[0] != TAB)
+                                if (l.Length == 0 || l[0] != TAB)
                                     break;
 
                                 // One leading tab names a remark group; two tabs give a timed
@@ -190,7 +190,7 @@ namespace CaltetiaCtrls
                                         if (c == 'b')
                                         {
                                             val = tm + TMSEP;
-                                            if (ss2[1] != null)
+                                            if (ss2.Length > 1)
                                                 val += ss2[1];
                                         }
                                         else if (c == 'e')
@@ -209,7 +209,7 @@ namespace CaltetiaCtrls
                             while (i < max)
                             {
                                 l = lines[i + 1];
-                                if (l[0] != TAB)
+                                if (l.Length == 0 || l[0] != TAB)
                                     break;
 
                                 if (l[1] != TAB)

@@ -167,8 +167,7 @@ namespace CaltetiaCtrls
 
             var ws = WindowState.Normal;
             // Saved bounds are used only when they lie past the off-screen marker and overlap the
-            // virtual desktop, so a window saved on a monitor that is gone falls back to the
-            // current position.
+            // virtual desktop, so a window saved on a monitor that is gone falls back to 120,120.
             if (s != null && s.WindowLeft > OUT_OF_SCREEN && s.WindowTop > OUT_OF_SCREEN)
             {
                 var left = SystemParameters.VirtualScreenLeft;
@@ -188,11 +187,15 @@ namespace CaltetiaCtrls
                     window.Height = s.WindowHeight;
                     ws = (WindowState)s.WindowState;
                 }
+                else
+                {
+                    window.Left = 120;
+                    window.Top = 120;
+                }
             }
             else
             {
-                // With no readable settings the window goes to 120,120; valid settings that are
-                // fully off-desktop keep it where it is.
+                // With no readable settings the window goes to 120,120 too.
                 window.Left = 120;
                 window.Top = 120;
                 CaltetiaEnv.Log("Setting 情報が NULL のため、アプリの規定値で表示します");

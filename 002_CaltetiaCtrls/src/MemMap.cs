@@ -39,7 +39,7 @@ namespace CaltetiaCtrls
         public static ObservableCollection<MmfApp> ReadAppList()
         {
             if (_memMapFile == null) { return null; }
-            var accessor = _memMapFile.CreateViewAccessor();
+            using var accessor = _memMapFile.CreateViewAccessor();
             int offs = 0;
             NvHwnd = ReadIntPtr(accessor, ref offs);
             StartTime = ReadInt32(accessor, ref offs);
@@ -89,7 +89,7 @@ namespace CaltetiaCtrls
 
         public static void WriteAppList(ObservableCollection<MmfApp> lst)
         {
-            var accessor = _memMapFile.CreateViewAccessor();
+            using var accessor = _memMapFile.CreateViewAccessor();
             int offs = 0;
             // Field order and sizes must stay in step with ReadAppList.
             accessor.Write(offs, (ulong)NvHwnd);

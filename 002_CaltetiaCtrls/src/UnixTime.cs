@@ -12,15 +12,16 @@ namespace CaltetiaCtrls
         //Unix時間をDateTimeに変換する
         public static DateTime FromUnixTime(int unixTime)
         {
-            // The JST offset is added to the seconds, so the result is Japan wall-clock time but
-            // its Kind is still Utc; for example 0 gives 1970-01-01 09:00.
-            return UnixEpoch.AddSeconds(unixTime + JstOffSec);
+            // The JST offset is added to the seconds, so the result is Japan wall-clock time, for
+            // example 0 gives 1970-01-01 09:00. Its Kind is Unspecified, not Utc, so GetUnixTime
+            // on a JST machine gives the same Unix time back.
+            return DateTime.SpecifyKind(UnixEpoch.AddSeconds(unixTime + JstOffSec), DateTimeKind.Unspecified);
         }
         public static DateTime FromUnixTime(string strTime)
         {
             // Throws on text that is not a whole number within int range.
             int unixTime = int.Parse(strTime);
-            return UnixEpoch.AddSeconds(unixTime + JstOffSec);
+            return DateTime.SpecifyKind(UnixEpoch.AddSeconds(unixTime + JstOffSec), DateTimeKind.Unspecified);
         }
 
         // DateTime to Unix Time
@@ -37,10 +38,8 @@ namespace CaltetiaCtrls
         // Now
         public static int Now()
         {
-            // This does not convert to UTC, so it differs from GetUnixTime(DateTime.Now) by the
-            // local offset, 32400 seconds under JST, and matches FromUnixTime's adding of
-            // JstOffSec.
-            return (int)(DateTime.Now - UnixEpoch).TotalSeconds;    // ローカルタイムをそのままUNIXタイムへ
+            // Real Unix time, the same as GetUnixTime(DateTime.Now) in any zone.
+            return (int)(DateTime.UtcNow - UnixEpoch).TotalSeconds;
         }
     }
 }
