@@ -91,6 +91,7 @@ namespace Tests
             var acks = new BlockingCollection<string>();
             var left = new ManualResetEventSlim();
             var connected = new ManualResetEventSlim();
+            var sessionEnded = new ManualResetEventSlim();
             using (var server = new HL7Server(IPAddress.Loopback, port))
             using (var client = new HL7Client("127.0.0.1", port))
             {
@@ -99,6 +100,7 @@ namespace Tests
                     got.Add(e.HL7Text);
                     await e.HL7session.SendHL7Async(new HL7(e.HL7Text).AckText);
                 };
+                server.StatusChanged += (s, e) => { if (e.Status == HostStatus.Disconnected) sessionEnded.Set(); };
                 client.HL7Received += (s, e) => acks.Add(e.HL7Text);
                 client.StatusChanged += (s, e) => (e.Status == HostStatus.Connected ? connected : e.Status == HostStatus.Disconnected ? left : null)?.Set();
                 server.Start();
@@ -117,8 +119,10 @@ namespace Tests
                     Assert.EndsWith("MSA|AA|MSG0001\r", ack);
                 }
 
-                // Close while the monitor stays connected: the server stops and the client is let go
+                // Close while the monitor stays connected: the server stops, its session reports
+                // the end, and the client is let go
                 Assert.True(server.StopAsync().Wait(5000));
+                Assert.True(sessionEnded.Wait(5000));
                 Assert.True(left.Wait(5000));
                 Assert.True(client.StopAsync().Wait(5000));
             }

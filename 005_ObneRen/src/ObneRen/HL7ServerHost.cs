@@ -99,11 +99,14 @@ namespace ObneRen
                     client = _listener.AcceptTcpClient(); // 同期メソッドを使用
 
                     var session = new HL7Session(client);
+                    var id = Guid.NewGuid();
                     session.HL7Received += (s, e) => HL7Received?.Invoke(this, e);
-                    session.Disconnected += (s, remote) => ClientDisconnected?.Invoke(this, remote);
+                    session.Disconnected += (s, remote) => {
+                        _sessions.TryRemove(id, out _);     // 切断したセッションは一覧から外す
+                        ClientDisconnected?.Invoke(this, remote);
+                    };
                     session.Received += (s, data) => Received?.Invoke(this, data);
 
-                    var id = Guid.NewGuid();
                     // Each session gets its own key, so two connections from the same remote never
                     // overwrite each other.
                     _sessions[id] = session;

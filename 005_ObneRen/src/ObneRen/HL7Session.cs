@@ -105,9 +105,11 @@ namespace ObneRen
         private async Task RecvLoopAsync(CancellationToken ct)
         {
             NetworkStream ns;
+            string remote;
             try
             {
                 ns = _tcp.GetStream();   // ←ここで NetworkStream
+                remote = _tcp.Client.RemoteEndPoint.ToString();  // 閉じた後は読めないので先に取る
             }
             catch (ObjectDisposedException)
             {
@@ -217,7 +219,7 @@ namespace ObneRen
             }
             finally
             {
-                Disconnected?.Invoke(this, _tcp.Client.RemoteEndPoint.ToString()); // 1回だけ通知
+                Disconnected?.Invoke(this, remote); // 1回だけ通知
             }
         }
 

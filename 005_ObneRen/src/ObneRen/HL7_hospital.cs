@@ -35,9 +35,13 @@ namespace ObneRen {
             this.TimeStamp = fields[6];
             this.MessageType = fields[8];
             this.MsgCtrlID = fields[9];
-            if (fields.Length >= 20) {
+            if (fields.Length > 11) {
                 this.VersionID = fields[11];
+            }
+            if (fields.Length > 17) {
                 this.CharSet = fields[17];
+            }
+            if (fields.Length > 19) {
                 this.CharSetMan = fields[19];
             }
             int len = fields.Length;
@@ -89,7 +93,7 @@ namespace ObneRen {
             this.PatientClass = fields[2]; //　おそらくICU I , 救急 E , 中央手術室 C ,　HCU　H
             this.WardRoom = fields[3];
             this.Doctor = fields[7];
-            if (fields.Length > 20) {
+            if (fields.Length > 18) {
                 this.PatientType = fields[18];
             }
         }

@@ -41,7 +41,7 @@ namespace Vista300 {
                 CaltetiaWindow.Caltetia.StatusMessage = ev.Message;
             };
             hl7host.HL7Received += async (s, ev) => {
-                Dispatcher.Invoke(() => BaseCtrl.SetRecvText(ev.HL7Text));    //  受信スレッドから呼ばれる ( 追記表示は UI スレッドのみ )
+                Dispatcher.Invoke(() => BaseCtrl.SetRecvText(ev.HL7Text));    //  受信スレッドから呼ばれる
                 HL7 hl7 = new ObneRen.HL7(ev.HL7Text);
                 var ss = ev.HL7session;
                 if (ss != null && !string.IsNullOrEmpty(hl7.AckText)) {
@@ -51,10 +51,11 @@ namespace Vista300 {
                 if (hl7.CaltetiaDataList.Count > 0) {
                     CaltetiaWindow.Caltetia.SendNumData(hl7.CaltetiaDataList.ToArray(), DateTime.Now);
                     BaseCtrl.ShowCaltetiaData(hl7.CaltetiaDataList);
-                    if (hl7.CaltetiaAlarmList.Count > 0) {
-                        foreach (var msg in hl7.CaltetiaAlarmList) {
-                            CaltetiaWindow.Caltetia.SendAlarm(msg, DateTime.Now);
-                        }
+                }
+                //  アラームは数値データが無いメッセージでも送る
+                if (hl7.CaltetiaAlarmList.Count > 0) {
+                    foreach (var msg in hl7.CaltetiaAlarmList) {
+                        CaltetiaWindow.Caltetia.SendAlarm(msg, DateTime.Now);
                     }
                 }
             };
