@@ -354,9 +354,9 @@ namespace OpenCaltetiaFile
             #region サーチファイルの変更
 
             // Builds a three-character name prefix for year, month and day; a position stays '?'
-            // unless start and end agree on it, so the file filter only narrows what is certain.
-            // Example: start and end in the same year but different months give "Y??", where Y is
-            // the year code.
+            // unless start and end agree on it and on the positions before it, so the file filter
+            // only narrows what is certain. Example: start and end in the same year but different
+            // months give "Y??", where Y is the year code, even on the same day number.
             var pattern = new char[] { '?', '?', '?' };
             if (start.Year == end.Year)
             {
@@ -364,10 +364,10 @@ namespace OpenCaltetiaFile
                 if (start.Month == end.Month)
                 {
                     pattern[1] = Const.Num36Char(start.Month, wildValue: '-');
-                }
-                if (start.Day == end.Day)
-                {
-                    pattern[2] = Const.Num36Char(start.Day, wildValue: '-');
+                    if (start.Day == end.Day)
+                    {
+                        pattern[2] = Const.Num36Char(start.Day, wildValue: '-');
+                    }
                 }
             }
             // The fourth character is always a wildcard and the last two come from the room box,
@@ -381,8 +381,8 @@ namespace OpenCaltetiaFile
             #endregion
 
             // Adds one day so cases during the last selected day pass the range test below; the
-            // comparison is still inclusive, so a case stamped exactly at midnight after the end
-            // date also passes.
+            // end of the range is exclusive, so a case stamped exactly at midnight after the end
+            // date is left out.
             end = end.Add(TimeSpan.FromDays(1));
             int okCount = 0;
             // Caps the number of listed cases; with the default index 2 this is 100.
@@ -411,7 +411,7 @@ namespace OpenCaltetiaFile
                     if (ppcf.ParseCaltetiaTextFile(f.FullName))
                     {
                         var opDate = ppcf.GetItemDate(DateItem);
-                        if (opDate >= start && opDate <= end)
+                        if (opDate >= start && opDate < end)
                         {
                             // Column 0 is always the date item formatted here, so the first
                             // display entry only sets the header and width; its names are never
