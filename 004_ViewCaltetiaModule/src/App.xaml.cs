@@ -116,6 +116,12 @@ namespace ViewCaltetiaModule
                     window.Height = settings.WindowHeight;
                     ws = (WindowState)settings.WindowState;
                 }
+                else
+                {
+                    // 保存位置が画面外の場合も規定値で表示する
+                    window.Left = 120;
+                    window.Top = 120;
+                }
             }
             else
             {
