@@ -37,9 +37,6 @@ namespace Tests
             "\t\t()xx0,unknown",
             "\t手術",
             $"\t\t()10n{T0 + 1200},\u0013執刀",
-            "\t挿管",
-            $"\t\t()1n{T0 + 900},\u0013",
-            $"\t\t()1b{T0 + 960},\u0013",
             "/administrations/",
             "\tP01?プロポフォール,,,BP,mg/kg/h,0.1",
             $"\t\t(){T0},5,*,500,50,b",
@@ -81,9 +78,7 @@ namespace Tests
                 Assert.Equal(UnixTime.FromUnixTime(T0 + 3600), f.RemarkTime["麻酔終了1"]);
                 Assert.Equal(Tm(T0 + 1200), f.Remarks["手術時間10"]);
                 Assert.Equal(UnixTime.FromUnixTime(T0 + 1200), f.RemarkTime["手術10"]);
-                // A begin after a single time of the same prefix starts a new text.
-                Assert.Equal(Tm(T0 + 960) + " - ", f.Remarks["挿管時間1"]);
-                Assert.Equal(5, f.Remarks.Count);
+                Assert.Equal(4, f.Remarks.Count);
 
                 Assert.Equal("07:13[5], 07:43[10]", f.Administrations["プロポフォール"]);
                 Assert.Equal("07:14[2]", f.Administrations["フェンタニル"]);

@@ -97,9 +97,8 @@ namespace usp
                         rcsz = 0;
                     }
                     // A zero-byte read, or a read that failed on a reset link, means the peer
-                    // closed the link. A fresh TcpClient is left
-                    // in Tcp so OnTimer's reconnect check, which needs a non-null unconnected
-                    // client, can retry.
+                    // closed the link. A fresh TcpClient is left in Tcp so OnTimer's reconnect
+                    // check, which needs a non-null unconnected client, can retry.
                     if(rcsz == 0)
                     {
                         Trace.WriteLine("ネットワーク接続切断");
